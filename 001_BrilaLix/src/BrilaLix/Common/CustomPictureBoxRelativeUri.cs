@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+
+
+namespace BrilaLix.Common
+{
+    public class CustomPictureBoxRelativeUri : Image
+    {
+        public enum State
+        {
+            normal,
+            disabled
+        }
+
+        public CustomPictureBoxRelativeUri.State buttonState = CustomPictureBoxRelativeUri.State.normal;
+
+        private string mImageName;
+
+        public string ImageName
+        {
+            get
+            {
+                return mImageName;
+            }
+            set
+            {
+                mImageName = value;
+                buttonState = State.normal;
+                SetDefaultImage();
+            }
+        }
+
+        public void SetDisabledState()
+        {
+            buttonState = State.disabled;
+            // A disabled look comes from opacity over the normal image.
+            this.Opacity = 0.4;
+            SetDefaultImage();
+        }
+
+        public void SetNormalState()
+        {
+            buttonState = State.normal;
+            this.Opacity = 1;
+        }
+
+        private void SetDefaultImage()
+        {
+            string imageName = this.mImageName;
+            SetImage(imageName);
+        }
+
+        /// <summary>
+        /// Shared by every instance and keyed by the full name with any suffix, so each image loads
+        /// once per process. Entries are never removed.
+        /// </summary>
+        private static Dictionary<string, BitmapImage> dictAssets = new Dictionary<string, BitmapImage>();
+        public BitmapImage BitmapFromUri(string imageName)
+        {
+            // For example, "close_hover" becomes "Assets/close_hover.png".
+            string relativePath = "Assets/" + imageName + ".png";
+            string Uri = string.Format("pack://application:,,,/{0};component/{1}", Assembly.GetEntryAssembly().GetName(), relativePath);
+
+
+            Uri uri = new Uri(Uri);
+            try
+            {
+                // Called only to probe that the resource exists. If it throws, null tells SetImage
+                // to fall back to the normal image.
+                System.Windows.Application.GetResourceStream(uri);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+            return new BitmapImage(uri);
+        }
+
+        private void SetImage(string imageName)
+        {
+            if (dictAssets.ContainsKey(imageName))
+            {
+                Source = dictAssets[imageName] as BitmapImage;
+            }
+            else
+            {
+                BitmapImage oImage = BitmapFromUri(imageName);
+                if (oImage != null)
+                {
+                    dictAssets.Add(imageName, oImage);
+                    Source = oImage;
+                }
+                else
+                {
+                    // The variant is missing, so its key is mapped to the normal image's entry.
+                    // That entry is expected to be cached already, because the ImageName setter
+                    // loads it.
+                    string imageNameNormal = GetNormalImageName(imageName);
+                    BitmapImage oNormalImage = dictAssets[imageNameNormal];
+                    dictAssets.Add(imageName, oNormalImage);
+                }
+
+            }
+        }
+
+        private string GetNormalImageName(string imageName)
+        {
+            // Strips the suffixes anywhere in the name, so "play_hover" gives "play".
+            string path_normal = imageName.Replace("_click", "").Replace("_hover", "").Replace("_disabled", "");
+            return path_normal;
+        }
+
+        public CustomPictureBoxRelativeUri()
+        {
+            this.MouseEnter += new MouseEventHandler(this.CustomButtonImage_MouseEnter);
+            this.MouseLeftButtonDown += new MouseButtonEventHandler(this.CustomButtonImage_MouseDown);
+            this.MouseLeave += new MouseEventHandler(this.CustomButtonImage_MouseLeave);
+            this.MouseLeftButtonUp += new MouseButtonEventHandler(this.CustomButtonImage_MouseLeftButtonUp);
+        }
+
+        private void CustomButtonImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            // Marking the routed event handled keeps it from bubbling further, so a greyed-out
+            // control ignores clicks.
+            if (this.buttonState == State.disabled)
+            {
+                e.Handled = true;
+            }
+
+        }
+
+        private void CustomButtonImage_MouseLeave(object sender, MouseEventArgs e)
+        {
+            SetImage(this.mImageName);
+        }
+
+        private void CustomButtonImage_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (this.buttonState == State.normal)
+            {
+                string imageName = this.mImageName + "_click";
+                SetImage(imageName);
+            }
+            else
+            {
+                e.Handled = true;
+            }
+
+        }
+
+        private void CustomButtonImage_MouseEnter(object sender, MouseEventArgs e)
+        {
+            // Disabled controls keep their image on hover.
+            if (this.buttonState == State.normal)
+            {
+                string imageName = this.mImageName + "_hover";
+                SetImage(imageName);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace BrilaLix.InstallImage
+{
+    public class Constants
+    {
+    }
+}
