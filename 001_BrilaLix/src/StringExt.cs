@@ -1,6 +1,6 @@
 using System;
 
-public class StringExt
+public static class StringExt
 {
     public static char ElementAt(String input, int index)
     {
@@ -9,5 +9,10 @@ public class StringExt
             return input[index];
         else
             throw new IndexOutOfRangeException();
+    }
+
+    public static bool IsNullOrWhiteSpace(this String input)
+    {
+        return String.IsNullOrWhiteSpace(input);
     }
 }

@@ -158,7 +158,7 @@ namespace BrilaLix.InstallImage
                 return (int)InstallImageCodes.REGISTER_VM;
             }
 			
-			string vmName = ConfReader.VmList.FirstOrDefault();
+			string vmName = RegistryManager.Instance.VmList.FirstOrDefault();
 
             if (CopyVMRegistry(sImageName, vmName) == false)
             {
@@ -184,7 +184,7 @@ namespace BrilaLix.InstallImage
 
         public static void AddVmNameToVmList(string vmName)
         {
-            ConfReader.VmList.Add(vmName);
+            HyperVManager.AddVmNameToVmList(vmName);
         }
 
         internal static bool RegisterVm(string imagePath, string imageName)

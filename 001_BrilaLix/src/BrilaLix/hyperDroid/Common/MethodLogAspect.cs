@@ -1,3 +1,4 @@
+using BrilaLix.Common;
 using PostSharp.Aspects;
 using System;
 using System.Diagnostics;

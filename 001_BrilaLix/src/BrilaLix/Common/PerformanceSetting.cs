@@ -1,0 +1,8 @@
+namespace BrilaLix.Common
+{
+	public enum PerformanceSetting
+	{
+		Low,
+		Custom
+	}
+}
