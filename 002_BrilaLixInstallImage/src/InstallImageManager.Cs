@@ -319,6 +319,11 @@ namespace BrilaLix.InstallImage
             
             try
             {
+                using (RegistryKey srcKey = Registry.LocalMachine.OpenSubKey(RegistryManager.Instance.Guest[copyFromVm].AndroidKeyPath))
+                using (RegistryKey desKey = Registry.LocalMachine.CreateSubKey(RegistryManager.Instance.BaseKeyPath + "\\Guests\\" + imageName))
+                {
+                    RecursiveRegistryCopy(srcKey, desKey);
+                }
                 return true;
             }
             catch (Exception ex)
