@@ -416,7 +416,7 @@ namespace BrilaLix.Common
 				}
 
 				Logger.Info("updating network\\0 key inboundrules: {0}", inBound);
-				subKey.SetValue("inboundrules", inBound);
+				subKey.SetValue("InboundRules", inBound);
 
 				subKey = dstVMReg.OpenSubKey("Network\\Redirect", true);
 
@@ -544,6 +544,7 @@ namespace BrilaLix.Common
 				}
 				AttachDataDisk(srcDir, "Data_0.vhdx");
 				parentFileName = "Data_0.vhdx";
+				parent = child;
 			}
 
 			// Fresh instances branch from the untouched base, so they share none of the source's

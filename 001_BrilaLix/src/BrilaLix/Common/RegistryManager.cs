@@ -42,10 +42,7 @@ namespace BrilaLix.Common
 
 		internal static object GetValue(string keyPath, string name, object defaultValue)
 		{
-			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath))
-			{
-				return key == null ? defaultValue : key.GetValue(name, defaultValue);
-			}
+			return Registry.GetValue(Registry.LocalMachine.Name + "\\" + keyPath, name, defaultValue) ?? defaultValue;
 		}
 
 		/// <summary>
@@ -59,10 +56,7 @@ namespace BrilaLix.Common
 
 		internal static void SetValue(string keyPath, string name, object value, RegistryValueKind kind)
 		{
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
-			{
-				key.SetValue(name, value, kind);
-			}
+			Registry.SetValue(Registry.LocalMachine.Name + "\\" + keyPath, name, value, kind);
 		}
 
 		public class GuestList
