@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using BrilaLix.Common;
 using BrilaLix.Example;
 using Microsoft.Win32;
@@ -136,6 +138,30 @@ namespace BrilaLix.Tests
             Assert.False(File.Exists(Path.Combine(gadget, "apps_Android_1.json")));
             Assert.Null(Registry.LocalMachine.OpenSubKey(RegistryManager.Instance.Guest["Android_1"].AndroidKeyPath));
             Assert.Equal(new[] { "Android" }, RegistryManager.Instance.VmList);
+        }
+
+        [Fact]
+        public void DeleteMachineStopsTheInstancesRunningFrontendFirst()
+        {
+            string player = Path.Combine(mDataDir, "HD-Player");
+            File.WriteAllText(player, "#!/bin/sh\nsleep 60\n");
+            Process.Start("chmod", "+x \"" + player + "\"").WaitForExit();
+            Mutex playerLock = null;
+            ProcessUtils.CheckAlreadyRunningAndTakeLock(Strings.GetPlayerLockName("Android_1", "bgp64_hyperv"), ref playerLock);
+            Process mine = Process.Start(player, "Android_1");
+            Process other = Process.Start(player, "Android_2");
+            try
+            {
+                Thread.Sleep(200);
+                Assert.Equal(0, HyperVManager.DeleteMachine("Android_1"));
+                Assert.True(mine.HasExited);
+                Assert.False(other.HasExited);
+            }
+            finally
+            {
+                other.Kill();
+                playerLock.ReleaseMutex();
+            }
         }
 
         [Fact]

@@ -36,8 +36,8 @@ namespace BrilaLix.Common
 		/// </summary>
 		public static int GetAndroidVMMemory(bool machineDefault)
 		{
-			object configured = RegistryManager.GetValue(RegistryManager.Instance.DefaultGuest.AndroidKeyPath, "Memory", null);
-			if (!machineDefault && configured is int)
+			object configured = machineDefault ? null : RegistryManager.GetValue(RegistryManager.Instance.DefaultGuest.AndroidKeyPath, "Memory", null);
+			if (configured is int)
 			{
 				return (int)configured;
 			}
