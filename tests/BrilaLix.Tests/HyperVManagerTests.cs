@@ -36,6 +36,17 @@ namespace BrilaLix.Tests
 
         private JObject AndroidJson(string vmName) => JObject.Parse(File.ReadAllText(Path.Combine(mDataDir, vmName, "Android.json")));
 
+        /// <summary>
+        /// Writes the base instance's apps json; returns its folder.
+        /// </summary>
+        private string WriteAppsJsonOfAndroid()
+        {
+            string gadget = Path.Combine(mDataDir, "UserData", "Gadget");
+            Directory.CreateDirectory(gadget);
+            File.WriteAllText(Path.Combine(gadget, "apps_Android.json"), "[]");
+            return gadget;
+        }
+
         [Fact]
         public void CloneVMFreshBranchesFromTheBaseDiskAndFixesUpConfigsAndRegistry()
         {
@@ -66,9 +77,7 @@ namespace BrilaLix.Tests
         [Fact]
         public void CloneVMCloneMovesTheSourceToANewChildAndCopiesItsApps()
         {
-            string gadget = Path.Combine(mDataDir, "UserData", "Gadget");
-            Directory.CreateDirectory(gadget);
-            File.WriteAllText(Path.Combine(gadget, "apps_Android.json"), "[]");
+            string gadget = WriteAppsJsonOfAndroid();
 
             Assert.Equal(0, HyperVManager.CloneVM("Android_2", "clone", "Android", "{}"));
 
@@ -127,9 +136,7 @@ namespace BrilaLix.Tests
         [Fact]
         public void DeleteMachineRemovesFolderAppsKeyAndListEntry()
         {
-            string gadget = Path.Combine(mDataDir, "UserData", "Gadget");
-            Directory.CreateDirectory(gadget);
-            File.WriteAllText(Path.Combine(gadget, "apps_Android.json"), "[]");
+            string gadget = WriteAppsJsonOfAndroid();
             Assert.Equal(0, HyperVManager.CloneVM("Android_1", "clone", "Android", "{}"));
 
             Assert.Equal(0, HyperVManager.DeleteMachine("Android_1"));
