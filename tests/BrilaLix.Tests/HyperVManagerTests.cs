@@ -90,13 +90,15 @@ namespace BrilaLix.Tests
         }
 
         [Fact]
-        public void CloneVMRefusesNullNameTakenFolderUnnumberedNameAndBadSettings()
+        public void CloneVMRefusesNullNameTakenFolderUnnumberedNameBadSettingsAndAFailedDisk()
         {
             Assert.Equal(-1, HyperVManager.CloneVM(null, "fresh", "Android", "{}"));
             Directory.CreateDirectory(Path.Combine(mDataDir, "Android_1"));
             Assert.Equal(-2, HyperVManager.CloneVM("Android_1", "fresh", "Android", "{}"));
             Assert.Equal(-2, HyperVManager.CloneVM("Tablet", "fresh", "Android", "{}"));
             Assert.Equal(-2, HyperVManager.CloneVM("Android_3", "fresh", "Android", "not json"));
+            File.Delete(DiskOf("Android", "Data.vhdx"));
+            Assert.Equal(-2, HyperVManager.CloneVM("Android_4", "fresh", "Android", "{}"));
             Assert.Equal(new[] { "Android" }, RegistryManager.Instance.VmList);
         }
 
@@ -209,6 +211,7 @@ namespace BrilaLix.Tests
                 Assert.Equal(new[] { "Old", "NAT", "NAT" }, kept.Select(p => (string)p["Type"]));
                 Assert.Equal("UDP", (string)kept[2]["Protocol"]);
                 Assert.Equal(9999, (int)kept[2]["InternalPort"]);
+                Assert.Equal(held + 1, (int)kept[1]["ExternalPort"]);
                 Assert.Equal(held + 1, RegistryManager.Instance.DefaultGuest.BstAdbPort);
                 Assert.Equal(held + 5, RegistryManager.Instance.DefaultGuest.BstAndroidPort);
 

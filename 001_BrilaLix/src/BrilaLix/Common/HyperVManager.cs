@@ -113,7 +113,8 @@ namespace BrilaLix.Common
 				{
 				    new JProperty("Type", "NAT"),
 				    new JProperty("Protocol", protocolUpperCase),
-                    new JProperty("InternalPort", guestPort)
+                    new JProperty("InternalPort", guestPort),
+                    new JProperty("ExternalPort", port)
                 };
 				ExistingPolicies.Add(newRedirectObject);
 
@@ -284,6 +285,7 @@ namespace BrilaLix.Common
 				// The whole source tree is copied first. Every value set below overrides a copied
 				// one, so this order must stay.
 				RecursiveRegistryCopy(androidReg, dstVMReg, vmType);
+				androidReg.Close();
 
 				dstVMReg.SetValue("Memory", memory);
 
@@ -330,6 +332,7 @@ namespace BrilaLix.Common
 				subKey.SetValue("GuestWidth", guestWidth);
 				subKey.SetValue("GuestHeight", guestHeight);
 				Logger.Info("Updating default Guest width x height to {0}x{1}", guestWidth, guestHeight);
+				subKey.Close();
 
 				// Fix up config keys
 
@@ -417,6 +420,7 @@ namespace BrilaLix.Common
 
 				Logger.Info("updating network\\0 key inboundrules: {0}", inBound);
 				subKey.SetValue("InboundRules", inBound);
+				subKey.Close();
 
 				subKey = dstVMReg.OpenSubKey("Network\\Redirect", true);
 
@@ -424,7 +428,7 @@ namespace BrilaLix.Common
 				subKey.SetValue("tcp/5555", (int)subKey.GetValue("tcp/5555", 5555) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.SetValue("tcp/6666", (int)subKey.GetValue("tcp/6666", 6666) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.SetValue("tcp/7777", (int)subKey.GetValue("tcp/7777", 7777) + (reqVmIdx * 10), RegistryValueKind.DWord);
-				subKey.SetValue("tcp/9999", (int)subKey.GetValue("tcp/9999", 8888) + (reqVmIdx * 10), RegistryValueKind.DWord);
+				subKey.SetValue("tcp/9999", (int)subKey.GetValue("tcp/9999", 9999) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.SetValue("udp/12000", (int)subKey.GetValue("udp/12000", 12000) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.Close();
 
@@ -854,14 +858,18 @@ namespace BrilaLix.Common
 				// Copy .json configs to target directory
 				CopyConfigs(androidDir, targetVmDir);
 
+				int exitCode;
 				if (string.Equals(vmType, "fresh", StringComparison.InvariantCultureIgnoreCase))
 				{
-					// The result code is ignored. FixupConfigs still runs if disk creation fails.
-					CreateDifferencingDisks(androidDir, targetVmDir, vmName, vmType);
+					exitCode = CreateDifferencingDisks(androidDir, targetVmDir, vmName, vmType);
 				}
 				else
 				{
-					CreateDifferencingDisks(srcDir, targetVmDir, vmName, vmType);
+					exitCode = CreateDifferencingDisks(srcDir, targetVmDir, vmName, vmType);
+				}
+				if (exitCode != 0)
+				{
+					return false;
 				}
 
 				FixupConfigs(targetVmDir, vmName, engineSettings);
