@@ -27,8 +27,9 @@ namespace BrilaLix.Example
 
             Logger.s_EnableMethodEntryExitLogging = true;
             MethodLogAspect aspect = new MethodLogAspect();
-            aspect.OnEntry(new MethodExecutionArgs());
-            aspect.OnExit(new MethodExecutionArgs());
+            MethodExecutionArgs args = new MethodExecutionArgs();
+            aspect.OnEntry(args);
+            aspect.OnExit(args);
             Logger.s_EnableMethodEntryExitLogging = false;
 
             string dataDir = Path.Combine(Path.GetTempPath(), "brilalix-example-" + Guid.NewGuid().ToString("N"));

@@ -1,5 +1,5 @@
 // Stand-in for PostSharp.Aspects, which NuGet does not serve here. There is no weaver: an aspect's
-// OnEntry and OnExit run only when they are called.
+// OnEntry and OnExit run only when they are called, with the same args for one call.
 using System;
 
 namespace PostSharp.Aspects
@@ -18,5 +18,7 @@ namespace PostSharp.Aspects
 
     public class MethodExecutionArgs
     {
+        // Handed from OnEntry to OnExit of the same call.
+        public object MethodExecutionTag { get; set; }
     }
 }

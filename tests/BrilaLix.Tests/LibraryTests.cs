@@ -40,13 +40,14 @@ namespace BrilaLix.Tests
             try
             {
                 MethodLogAspect aspect = new MethodLogAspect();
-                aspect.OnEntry(new MethodExecutionArgs());
-                aspect.OnExit(new MethodExecutionArgs());
+                MethodExecutionArgs args = new MethodExecutionArgs();
+                aspect.OnEntry(args);
+                aspect.OnExit(args);
                 Assert.Equal("", log.ToString());
 
                 Logger.s_EnableMethodEntryExitLogging = true;
-                aspect.OnEntry(new MethodExecutionArgs());
-                aspect.OnExit(new MethodExecutionArgs());
+                aspect.OnEntry(args);
+                aspect.OnExit(args);
             }
             finally
             {

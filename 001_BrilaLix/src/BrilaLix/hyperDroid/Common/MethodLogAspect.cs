@@ -2,23 +2,23 @@ using BrilaLix.Common;
 using PostSharp.Aspects;
 using System;
 using System.Diagnostics;
+using System.Threading;
 
 namespace BrilaLix.hyperDroid.Common
 {
     [Serializable]
     public class MethodLogAspect : OnMethodBoundaryAspect
     {
-        private static ulong sMethodEntryExitIdentifier = 0;
-        private string mMethodName;
+        private static long sMethodEntryExitIdentifier = 0;
 
         public override void OnEntry(MethodExecutionArgs args)
         {
             if (Logger.s_EnableMethodEntryExitLogging)
             {
                 StackTrace stackTrace = new System.Diagnostics.StackTrace();
-                MethodLogAspect.sMethodEntryExitIdentifier++;
-                mMethodName = MethodLogAspect.sMethodEntryExitIdentifier + " " + stackTrace.ToString().Split(new char[] { '\n' })[1];
-                Logger.MethodEntry(mMethodName);
+                // Kept in this call's own args, so recursive and concurrent calls keep their text.
+                args.MethodExecutionTag = Interlocked.Increment(ref MethodLogAspect.sMethodEntryExitIdentifier) + " " + stackTrace.ToString().Split(new char[] { '\n' })[1];
+                Logger.MethodEntry((string)args.MethodExecutionTag);
             }
 
         }
@@ -29,7 +29,7 @@ namespace BrilaLix.hyperDroid.Common
             {
                 // Reuses the text stored by OnEntry, so this matches the entry line only if
                 // logging was on at entry.
-                Logger.MethodExit(mMethodName);
+                Logger.MethodExit((string)args.MethodExecutionTag);
             }
         }
     }
