@@ -69,9 +69,9 @@ namespace BrilaLix.Common
             Uri uri = new Uri(Uri);
             try
             {
-                // Called only to probe that the resource exists. If it throws, null tells SetImage
-                // to fall back to the normal image.
-                System.Windows.Application.GetResourceStream(uri);
+                // Called only to probe that the resource exists; its stream is closed at once. If it
+                // throws, null tells SetImage to fall back to the normal image.
+                System.Windows.Application.GetResourceStream(uri).Stream.Dispose();
             }
             catch (Exception)
             {
@@ -96,12 +96,13 @@ namespace BrilaLix.Common
                 }
                 else
                 {
-                    // The variant is missing, so its key is mapped to the normal image's entry.
-                    // That entry is expected to be cached already, because the ImageName setter
-                    // loads it.
+                    // The variant is missing, so its key is mapped to the normal image's entry,
+                    // which the ImageName setter loads. If the normal image is missing too, the
+                    // key maps to no image.
                     string imageNameNormal = GetNormalImageName(imageName);
-                    BitmapImage oNormalImage = dictAssets[imageNameNormal];
+                    dictAssets.TryGetValue(imageNameNormal, out BitmapImage oNormalImage);
                     dictAssets.Add(imageName, oNormalImage);
+                    Source = oNormalImage;
                 }
 
             }
