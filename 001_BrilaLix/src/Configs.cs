@@ -101,8 +101,9 @@ public class Configs
     {
         try
         {
-            // Creating the font only probes that it can be built; the object itself is discarded.
-            var font = new System.Drawing.Font("微软雅黑", 14, FontStyle.Regular, GraphicsUnit.Pixel);
+            // Creating the family only probes that the font is installed (a missing one throws,
+            // where a Font would be given a substitute); the object itself is discarded.
+            var family = new System.Drawing.FontFamily("微软雅黑");
             return "微软雅黑";
         }
         catch (Exception)
