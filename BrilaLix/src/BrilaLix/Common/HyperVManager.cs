@@ -30,7 +30,7 @@ namespace BrilaLix.Common
 		private extern static int HyperVMergeVirtualDisks(string leafPath, int targetDepth);
 
 		private const int BstAndroidPort = 9999;
-		private const int BstPort5555 = 5555;
+		private const int BstAdbPort = 5555;
 
 		/// <summary>
 		/// Checks only TCP listeners. Outgoing connections and UDP bindings on the port are not
@@ -97,8 +97,7 @@ namespace BrilaLix.Common
 				// Tries at most ten ports, from requestedPort to requestedPort+9. If all ten are
 				// listening, the loop ends with port = requestedPort+10, and that value is
 				// recorded without being checked.
-				int j = requestedPort + 10;
-				for (port = requestedPort; port < j; ++port)
+				for (port = requestedPort; port < requestedPort + 10; ++port)
 				{
 					if (!IsPortInUse(port))
 					{
@@ -125,7 +124,7 @@ namespace BrilaLix.Common
 					RegistryManager.Instance.DefaultGuest.BstAndroidPort = port;
 				}
 
-				if (guestPort == BstPort5555)
+				if (guestPort == BstAdbPort)
 				{
 					RegistryManager.Instance.DefaultGuest.BstAdbPort = port;
 				}
@@ -345,8 +344,8 @@ namespace BrilaLix.Common
 				Logger.Info("updating Config key bstandroidport: {0}", (int)subKey.GetValue("bstandroidport", BstAndroidPort) + (reqVmIdx * 10));
 				subKey.SetValue("bstandroidport", (int)subKey.GetValue("bstandroidport", BstAndroidPort) + (reqVmIdx * 10));
 
-				Logger.Info("Updating Config key bstadbport : {0}", (int)subKey.GetValue("BstAdbPort", BstPort5555) + (reqVmIdx * 10));
-				subKey.SetValue("BstAdbPort", (int)subKey.GetValue("BstAdbPort", BstPort5555) + (reqVmIdx * 10));
+				Logger.Info("Updating Config key bstadbport : {0}", (int)subKey.GetValue("BstAdbPort", BstAdbPort) + (reqVmIdx * 10));
+				subKey.SetValue("BstAdbPort", (int)subKey.GetValue("BstAdbPort", BstAdbPort) + (reqVmIdx * 10));
 
 				Logger.Info("updating Config key GlPort: {0}", (int)subKey.GetValue("GlPort", 0) + (reqVmIdx * 10));
 				subKey.SetValue("GlPort", (int)subKey.GetValue("GlPort", 0) + (reqVmIdx * 10));
@@ -414,8 +413,8 @@ namespace BrilaLix.Common
 						continue;
 					}
 
-					var tstPort = int.Parse(rule[2], CultureInfo.InvariantCulture) + (reqVmIdx * 10);
-					inBound[i] = string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}", rule[0], rule[1], tstPort);
+					var hostPort = int.Parse(rule[2], CultureInfo.InvariantCulture) + (reqVmIdx * 10);
+					inBound[i] = string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}", rule[0], rule[1], hostPort);
 				}
 
 				Logger.Info("updating network\\0 key inboundrules: {0}", inBound);
@@ -425,10 +424,10 @@ namespace BrilaLix.Common
 				subKey = dstVMReg.OpenSubKey("Network\\Redirect", true);
 
 				// Update default values of "Network\\Redirect" keys
-				subKey.SetValue("tcp/5555", (int)subKey.GetValue("tcp/5555", 5555) + (reqVmIdx * 10), RegistryValueKind.DWord);
+				subKey.SetValue("tcp/5555", (int)subKey.GetValue("tcp/5555", BstAdbPort) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.SetValue("tcp/6666", (int)subKey.GetValue("tcp/6666", 6666) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.SetValue("tcp/7777", (int)subKey.GetValue("tcp/7777", 7777) + (reqVmIdx * 10), RegistryValueKind.DWord);
-				subKey.SetValue("tcp/9999", (int)subKey.GetValue("tcp/9999", 9999) + (reqVmIdx * 10), RegistryValueKind.DWord);
+				subKey.SetValue("tcp/9999", (int)subKey.GetValue("tcp/9999", BstAndroidPort) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.SetValue("udp/12000", (int)subKey.GetValue("udp/12000", 12000) + (reqVmIdx * 10), RegistryValueKind.DWord);
 				subKey.Close();
 
@@ -452,11 +451,11 @@ namespace BrilaLix.Common
 				// fails the whole copy.
 				if (!parameters.IsNullOrWhiteSpace())
 				{
-					var split = parameters.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+					var pairs = parameters.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
 					.Select(part => part.Split('='))
 					.Where(x => x.Length == 2);
 
-					var settings = split.ToDictionary(split1 => split1[0], split1 => split1[1]);
+					var settings = pairs.ToDictionary(pair => pair[0], pair => pair[1]);
 					// fps is replaced only if already present. DPI and abivalue are added even
 					// when missing.
 					if (settings.ContainsKey("fps"))
@@ -642,7 +641,7 @@ namespace BrilaLix.Common
 
 			JObject json = (JObject)JsonConvert.DeserializeObject(jsonData);
 
-			// Owner: FIXUP R1
+			// Owner:
 			json["Owner"] = vmName + "_bgp64_hyperv";
 
 			int memory = 4096;
@@ -824,8 +823,8 @@ namespace BrilaLix.Common
 			foreach (JProperty attachment in attachments.Properties())
 			{
 				JObject elem = (JObject)attachment.Value;
-				string tmp = (string)elem["Path"];
-				if (Path.GetFileName(tmp).Contains("Data"))
+				string path = (string)elem["Path"];
+				if (Path.GetFileName(path).Contains("Data"))
 				{
 					elem["Path"] = Path.Combine(androidDir, diskName);
 				}
