@@ -38,25 +38,25 @@ namespace BrilaLix.Common
         /// </summary>
         public static List<string> GetMergeTargetWithDepth(string node, ref int depth, ref string targetNode)
         {
-            List<string> list = new List<string>();
+            List<string> mergedNodes = new List<string>();
             depth = 1;
             targetNode = node;
-            string text = parentDict[node];
-            string text2 = node;
+            string parent = parentDict[node];
+            string child = node;
             // The loop stops at "Data" in any casing, so that image is never unlinked or merged
             // into.
-            while (childCountDict[text] <= 1 && !text.Equals("Data", StringComparison.OrdinalIgnoreCase))
+            while (childCountDict[parent] <= 1 && !parent.Equals("Data", StringComparison.OrdinalIgnoreCase))
             {
-                list.Add(text2);
+                mergedNodes.Add(child);
                 // Unlinking drops the parent's count, so a later walk sees the chain as already
                 // consumed.
-                RemoveRelationship(text, text2);
-                text2 = text;
-                text = parentDict[text];
+                RemoveRelationship(parent, child);
+                child = parent;
+                parent = parentDict[parent];
                 depth++;
             }
-            targetNode = text2;
-            return list;
+            targetNode = child;
+            return mergedNodes;
         }
 
         private static Dictionary<string, string> parentDict = new Dictionary<string, string>();
