@@ -16,7 +16,7 @@ namespace BrilaLix.Common
             disabled
         }
 
-        public CustomPictureBoxRelativeUri.State buttonState = CustomPictureBoxRelativeUri.State.normal;
+        public State buttonState = State.normal;
 
         private string mImageName;
 
@@ -50,8 +50,7 @@ namespace BrilaLix.Common
 
         private void SetDefaultImage()
         {
-            string imageName = this.mImageName;
-            SetImage(imageName);
+            SetImage(this.mImageName);
         }
 
         /// <summary>
@@ -63,10 +62,10 @@ namespace BrilaLix.Common
         {
             // For example, "close_hover" becomes "Assets/close_hover.png".
             string relativePath = "Assets/" + imageName + ".png";
-            string Uri = string.Format("pack://application:,,,/{0};component/{1}", Assembly.GetEntryAssembly().GetName(), relativePath);
+            string packUri = string.Format("pack://application:,,,/{0};component/{1}", Assembly.GetEntryAssembly().GetName(), relativePath);
 
 
-            Uri uri = new Uri(Uri);
+            Uri uri = new Uri(packUri);
             try
             {
                 // Called only to probe that the resource exists; its stream is closed at once. If it
@@ -84,7 +83,7 @@ namespace BrilaLix.Common
         {
             if (dictAssets.ContainsKey(imageName))
             {
-                Source = dictAssets[imageName] as BitmapImage;
+                Source = dictAssets[imageName];
             }
             else
             {
@@ -111,8 +110,7 @@ namespace BrilaLix.Common
         private string GetNormalImageName(string imageName)
         {
             // Strips the suffixes anywhere in the name, so "play_hover" gives "play".
-            string path_normal = imageName.Replace("_click", "").Replace("_hover", "").Replace("_disabled", "");
-            return path_normal;
+            return imageName.Replace("_click", "").Replace("_hover", "").Replace("_disabled", "");
         }
 
         public CustomPictureBoxRelativeUri()
@@ -143,8 +141,7 @@ namespace BrilaLix.Common
         {
             if (this.buttonState == State.normal)
             {
-                string imageName = this.mImageName + "_click";
-                SetImage(imageName);
+                SetImage(this.mImageName + "_click");
             }
             else
             {
@@ -158,8 +155,7 @@ namespace BrilaLix.Common
             // Disabled controls keep their image on hover.
             if (this.buttonState == State.normal)
             {
-                string imageName = this.mImageName + "_hover";
-                SetImage(imageName);
+                SetImage(this.mImageName + "_hover");
             }
         }
     }
