@@ -14,7 +14,7 @@ public class Configs
         {
             // Every "Deploy" substring in the path is removed, not just a final folder, and the
             // trailing backslash is trimmed before "\Data" is appended.
-            mProgramDataDir = (AppDomain.CurrentDomain.BaseDirectory.Replace("Deploy", "").ToString().TrimEnd('\\').ToString() + "\\Data");
+            mProgramDataDir = AppDomain.CurrentDomain.BaseDirectory.Replace("Deploy", "").TrimEnd('\\') + "\\Data";
         }
         return mProgramDataDir;
     }
@@ -25,7 +25,7 @@ public class Configs
         {
             // Same base-path rule as the data folder; both results are cached for the life of the
             // process.
-            mProgramDir = (AppDomain.CurrentDomain.BaseDirectory.Replace("Deploy", "").ToString().TrimEnd('\\').ToString() + "\\Engine");
+            mProgramDir = AppDomain.CurrentDomain.BaseDirectory.Replace("Deploy", "").TrimEnd('\\') + "\\Engine";
         }
         return mProgramDir;
     }
@@ -42,8 +42,8 @@ public class Configs
             {
                 // BaseDirectory ends with a backslash, so the last element is empty; index Length
                 // - 3 is the folder two levels above the executable's own folder.
-                String[] tempArr = AppDomain.CurrentDomain.BaseDirectory.Split('\\');
-                mEngineName = tempArr[tempArr.Length - 3];
+                String[] folders = AppDomain.CurrentDomain.BaseDirectory.Split('\\');
+                mEngineName = folders[folders.Length - 3];
             }
             catch (Exception)
             {

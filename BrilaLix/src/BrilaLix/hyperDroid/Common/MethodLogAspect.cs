@@ -15,7 +15,7 @@ namespace BrilaLix.hyperDroid.Common
         {
             if (Logger.s_EnableMethodEntryExitLogging)
             {
-                StackTrace stackTrace = new System.Diagnostics.StackTrace();
+                StackTrace stackTrace = new StackTrace();
                 // Kept in this call's own args, so recursive and concurrent calls keep their text.
                 args.MethodExecutionTag = Interlocked.Increment(ref MethodLogAspect.sMethodEntryExitIdentifier) + " " + stackTrace.ToString().Split(new char[] { '\n' })[1];
                 Logger.MethodEntry((string)args.MethodExecutionTag);
