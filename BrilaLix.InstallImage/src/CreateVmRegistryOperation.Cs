@@ -16,7 +16,7 @@ namespace BrilaLix.InstallImage
             if (InstallImageManager.CreateVmRegistry(opt.imageName, opt.baseImageName))
             {
                 Logger.Info("Error in creating vm registry");
-                Environment.Exit(0);
+                Environment.Exit((int)InstallImageCodes.SUCCESS);
             }
             else
             {

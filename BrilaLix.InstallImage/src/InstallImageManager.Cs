@@ -222,9 +222,8 @@ namespace BrilaLix.InstallImage
             string installDir = RegistryStrings.InstallDir;
             string dataDir = RegistryStrings.DataDir;
 
-            string destPath = sDestPath;
-            string dstFile = Path.Combine(destPath, (imageName + ".bstk"));
-            string srcFile = Path.Combine(destPath, "Android.bstk.in");
+            string dstFile = Path.Combine(sDestPath, imageName + ".bstk");
+            string srcFile = Path.Combine(sDestPath, "Android.bstk.in");
 
             string s = null;
 
@@ -340,9 +339,9 @@ namespace BrilaLix.InstallImage
         {
             foreach (string itemName in srcKey.GetValueNames())
             {
-                object theValue = srcKey.GetValue(itemName);
-                Console.WriteLine(string.Format("Copying key: {0}, value: {1}", itemName, theValue));
-                desKey.SetValue(itemName, theValue, srcKey.GetValueKind(itemName));
+                object value = srcKey.GetValue(itemName);
+                Console.WriteLine(string.Format("Copying key: {0}, value: {1}", itemName, value));
+                desKey.SetValue(itemName, value, srcKey.GetValueKind(itemName));
             }
             foreach (string item in srcKey.GetSubKeyNames())
             {

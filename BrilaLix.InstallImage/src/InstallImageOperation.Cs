@@ -17,7 +17,7 @@ namespace BrilaLix.InstallImage
             InstallImageManager.InitProperties(opt);
 
             int ret = InstallImageManager.InstallImage();
-            if(ret == 0)
+            if(ret == (int)InstallImageCodes.SUCCESS)
             {
                 Console.WriteLine("Image installed successfully");
             }

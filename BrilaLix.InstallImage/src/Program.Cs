@@ -25,14 +25,14 @@ namespace BrilaLix.InstallImage
 
             if (args != null && args.Length > 0)
             {
-                ImageOperation imageOp = GetOperaation(args[0]);
+                ImageOperation imageOp = GetOperation(args[0]);
                 imageFactory = new ImageFactory();
                 imageOperation = imageFactory.GetImageOperation(imageOp);
                 imageOperation.PerformOperation(opt);
             }
         }
 
-        private static ImageOperation GetOperaation(string arg)
+        private static ImageOperation GetOperation(string arg)
         {
             return (ImageOperation)Enum.Parse(typeof(ImageOperation), arg, true);
         }

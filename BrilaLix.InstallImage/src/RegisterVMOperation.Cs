@@ -23,7 +23,7 @@ namespace BrilaLix.InstallImage
                 //Register VM
                 if(InstallImageManager.RegisterVm(opt.imageFolder, opt.imageName))
                 {
-				    Environment.Exit(0);
+				    Environment.Exit((int)InstallImageCodes.SUCCESS);
 				}
                 else
                 {
