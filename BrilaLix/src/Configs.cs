@@ -102,8 +102,8 @@ public class Configs
         try
         {
             // Creating the family only probes that the font is installed (a missing one throws,
-            // where a Font would be given a substitute); the object itself is discarded.
-            var family = new System.Drawing.FontFamily("微软雅黑");
+            // where a Font would be given a substitute); the object itself is disposed at once.
+            new System.Drawing.FontFamily("微软雅黑").Dispose();
             return "微软雅黑";
         }
         catch (Exception)
